@@ -1,0 +1,11 @@
+using UnityEngine;
+
+public class PauseMenu : MonoBehaviour
+{
+    [SerializeField] GameObject pauseMenu;
+
+    public void Toggle(bool show)
+    {
+        pauseMenu.SetActive(show);
+    }
+}

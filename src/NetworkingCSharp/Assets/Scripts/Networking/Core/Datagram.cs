@@ -1,0 +1,16 @@
+using System.Net.Sockets;
+
+using UnityEngine;
+
+public class MovementDatagram
+{
+    public static void Pack(NetworkObject networkObject, NetworkWriter writer)
+    {
+        writer.Write(networkObject.transform.position);
+    }
+
+    public static void Unpack(NetworkObject networkObject, NetworkReader reader)
+    {
+        Vector3 position = reader.ReadVector3();
+    }
+}
