@@ -170,7 +170,6 @@ public class Server
                 case 1:
                     Debug.Log("[MSG] Movement Datagram");
 
-                    reader.DequeueReadBuffer(); // Removes enumeration
                     reader.ReadInt32(); // Datagram size
                     reader.ReadDatagram_Movement(Clients[sender].player.networkPlayerController);
 
@@ -205,7 +204,7 @@ public class Server
         // Now all others
         foreach (IPEndPoint ipep in Clients.Keys)
         {
-            if (NetworkManager.CompareIP(ipep, (IPEndPoint)handler.RemoteEndPoint))
+            if (ipep.Equals(handler.RemoteEndPoint))
                 continue;
 
             writer.WriteDatagram_ServerConnection(Clients[ipep].player.id, Clients[ipep].player.name);

@@ -42,7 +42,7 @@ public class ClientConnection
                     Debug.Log("Recieved message from: " + player.name);
 
                     byte[] received = data;
-                    NetworkManager.AddJob(() => server.ReadTCPMessage(received, dataLength, tcpSocket.RemoteEndPoint));
+                    NetworkManager.AddJob(() => server.ReadTCPMessage(received, dataLength, endPoint));
                 }
             }
             catch (System.Exception e)

@@ -12,5 +12,6 @@ public class MovementDatagram
     public static void Unpack(NetworkObject networkObject, NetworkReader reader)
     {
         Vector3 position = reader.ReadVector3();
+        networkObject.SetPosition(position);
     }
 }

@@ -36,10 +36,11 @@ public class NetworkTest : MonoBehaviour
     }
     void Update()
     {
-        while (JobQueue.Count > 0)
-        {
-            JobQueue.Dequeue().Invoke();
-        }
+        lock (JobQueue)
+            while (JobQueue.Count > 0)
+            {
+                JobQueue.Dequeue().Invoke();
+            }
     }
 
     void ReadMessage(byte[] data, int dataLength)
@@ -123,6 +124,7 @@ public class NetworkTest : MonoBehaviour
                     int recv = client.Receive(data);
 
                     Debug.Log("[TCP] Message from: " + client.RemoteEndPoint);
+                    ReadMessage(data);
                 }
             }
             catch (System.Exception e)
@@ -150,6 +152,7 @@ public class NetworkTest : MonoBehaviour
                 byte[] recv = udpSocket.Receive(ref client);
 
                 Debug.Log("[UDP] + Message from: " + client);
+                ReadMessage(recv);
             }
         });
 
@@ -174,7 +177,8 @@ public class NetworkTest : MonoBehaviour
 
         if (data.Length > 1)
         {
-            tcpSocket.Send(data);
+            tcpClient = new TcpClient(ipInput.text, int.Parse(portInput.text));
+            tcpClient.Client.Send(data);
 
             udpSocket.Send(data, data.Length,
                 new IPEndPoint(IPAddress.Parse(ipInput.text), int.Parse(portInput.text)));
@@ -208,7 +212,8 @@ public class NetworkTest : MonoBehaviour
 
     void AddJob(System.Action job)
     {
-        JobQueue.Enqueue(job);
+        lock (JobQueue)
+            JobQueue.Enqueue(job);
     }
 
     void PrintMessage(string message)
