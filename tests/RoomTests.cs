@@ -109,6 +109,17 @@ public class RoomTests : Game
         }
     }
 
+    // Ann's movement datagram, as a client writes it
+    static byte[] AnnMoved(float x)
+    {
+        NetworkWriter writer = new NetworkWriter();
+        writer.Write(1);
+        writer.Write(101);
+        writer.Write(new Vector3(x, 0, 2));
+        writer.Write(new Vector3(1, 0, 0));
+        return writer.AsArray();
+    }
+
     [Fact]
     public void TheHostTellsEachJoinerOfEveryoneAndForwardsWholeMovements()
     {
@@ -136,12 +147,7 @@ public class RoomTests : Game
 
             Type("click LobbyRoom StartGame");
             Until(() => Find("Player 102"));
-            writer.Clear();
-            writer.Write(1);
-            writer.Write(101);
-            writer.Write(new Vector3(4, 0, 2));
-            writer.Write(new Vector3(1, 0, 0));
-            annUdp.Send(writer.AsArray(), writer.Length, "127.0.0.1", 3001);
+            annUdp.Send(AnnMoved(4), 28, "127.0.0.1", 3001);
             Until(() => Find("Player 101").transform.position.x == 4);
             Assert.Equal("(1.00, 0.00, 0.00)", Find("Player 101").transform.forward.ToString());
 
@@ -161,14 +167,9 @@ public class RoomTests : Game
             }
 
             // A datagram from an unknown sender is logged; the game goes on
-            stranger.Send(writer.AsArray(), writer.Length, "127.0.0.1", 3001);
+            stranger.Send(AnnMoved(4), 28, "127.0.0.1", 3001);
             Until(() => Log.Contains("KeyNotFoundException"));
-            writer.Clear();
-            writer.Write(1);
-            writer.Write(101);
-            writer.Write(new Vector3(5, 0, 2));
-            writer.Write(new Vector3(1, 0, 0));
-            annUdp.Send(writer.AsArray(), writer.Length, "127.0.0.1", 3001);
+            annUdp.Send(AnnMoved(5), 28, "127.0.0.1", 3001);
             Until(() => Find("Player 101").transform.position.x == 5);
             Application.Quit();
         }
