@@ -161,6 +161,9 @@ public class NetworkTest : MonoBehaviour
 
     void OnApplicationQuit()
     {
+        if (udpListenThread != null)
+            udpListenThread.Abort();
+
         if (udpSocket != null)
             udpSocket.Close();
 
