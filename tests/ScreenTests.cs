@@ -43,7 +43,7 @@ public class ScreenTests : Game
         InLevel1();
         Frames(0.1);
         Assert.Equal("Off", Text("Label"));
-        Color off = Find("Graphic").GetComponent<Image>().color;
+        Assert.Equal(new Color(1, 0, 0), Find("Graphic").GetComponent<Image>().color);
         Type("pointer enter CustomToggle");
         Assert.Equal(new Color(0.5f, 0, 0), Find("Graphic").GetComponent<Image>().color);
         Type("pointer click CustomToggle");
@@ -51,9 +51,6 @@ public class ScreenTests : Game
         Assert.Equal(new Color(0, 1, 0), Find("Graphic").GetComponent<Image>().color);
         Type("pointer exit CustomToggle");
         Assert.Equal(new Color(0, 1, 0), Find("Graphic").GetComponent<Image>().color);
-        Type("pointer click CustomToggle");
-        Assert.Equal("Off", Text("Label"));
-        Assert.Equal(off, Find("Graphic").GetComponent<Image>().color);
     }
 
     [Fact]

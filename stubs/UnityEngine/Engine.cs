@@ -134,8 +134,6 @@ namespace UnityEngine
         // A script's message, found by name; what it throws is logged and the frame goes on
         static void Call(MonoBehaviour target, string message)
         {
-            if (!target)
-                return;
             MethodInfo method = target.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
             try
             {
