@@ -26,7 +26,9 @@ public abstract class Game : IDisposable
     {
         lock (Console.Out)
             log.GetStringBuilder().Clear();
-        Publish("DELETE FROM HorrorLobby");
+        Publish("delete", "127.0.0.1", "3001");
+        Publish("delete", "10.1.2.3", "3001");
+        Publish("delete", "127.0.0.1", "3002");
     }
 
     public void Dispose()
@@ -43,10 +45,11 @@ public abstract class Game : IDisposable
         }
     }
 
-    protected static void Publish(string sql)
+    // A room on the lobby service, as a host publishes or deletes it
+    protected static void Publish(string action, string ip, string port, string name = "")
     {
         using (WebClient web = new WebClient())
-            web.UploadValues("http://lobby-host.example/SetLobbyEntries.php", new NameValueCollection { { "sql", sql } });
+            web.UploadValues("http://lobby-host.example/SetLobbyEntries.php", new NameValueCollection { { "action", action }, { "lobbyname", name }, { "ip", ip }, { "lan", "127.0.0.1" }, { "port", port } });
     }
 
     // A typed line, as the start reads it

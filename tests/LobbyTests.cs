@@ -1,6 +1,8 @@
+using System.Collections.Specialized;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Text;
 using UnityEngine;
 using Xunit;
 
@@ -19,7 +21,8 @@ public class LobbyTests : Game
         Until(() => Log.Contains("[ERROR] 0 results."));
         Assert.Empty(Entries());
 
-        Publish("INSERT INTO HorrorLobby (lobbyname, ip, lan, port) VALUES ('Den', '10.1.2.3', '127.0.0.1', '3001'), ('Attic', '127.0.0.1', '127.0.0.1', '3002')");
+        Publish("insert", "10.1.2.3", "3001", "Den");
+        Publish("insert", "127.0.0.1", "3002", "Attic");
         Program.Start("Menu");
         Until(() => Entries().Length == 2);
         Connection den = (Connection)typeof(LobbyEntry).GetField("connection", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Entries()[0].GetComponent<LobbyEntry>());
@@ -32,10 +35,11 @@ public class LobbyTests : Game
     public void CreateRoomPublishesItThenOpensTheRoom()
     {
         Program.Start("Menu");
-        Hosting("Den");
-        Assert.Contains("VALUES ('Den', '127.0.0.1', '127.0.0.1', '3001')", Log);
+        Hosting(@"AC\DC");
         Assert.Contains("[Published Lobby]", Log);
-        Assert.Equal("Den", Text("Title"));
+        using (WebClient web = new WebClient())
+            Assert.Equal(@"AC\DC<:>127.0.0.1<:>127.0.0.1<:>3001", Encoding.UTF8.GetString(web.UploadValues("http://lobby-host.example/GetLobbyEntries.php", new NameValueCollection { { "sel", "lobbyname, ip, lan, port" }, { "table", "HorrorLobby" } })));
+        Assert.Equal(@"AC\DC", Text("Title"));
         Assert.Equal("Peter", Text("Name"));
         Assert.True(Find("Start").GetComponent<UnityEngine.UI.Button>().interactable);
         Until(() => Log.Contains("[Server] Waiting for a new connection..."));

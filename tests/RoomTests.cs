@@ -53,6 +53,7 @@ public class RoomTests : Game
         {
             Type("click LobbyRoom Exit");
             Assert.Null(Find("LobbyRoom"));
+            host.Writes(s => s.Contains("[Client Disconnected]") && s.IndexOf("Recieved message from: Guest") == s.LastIndexOf("Recieved message from: Guest"));
             host.Shows(s => s.Contains("Start (enabled)") && !s.Contains("Guest"));
 
             Until(() => Find("LobbyEntry"));
@@ -60,6 +61,7 @@ public class RoomTests : Game
             host.Shows(s => s.Contains("Name \"Guest\""));
             host.Type("click LobbyRoom Exit");
             Until(() => !Find("LobbyRoom") && Find("Rooms"));
+            Assert.DoesNotContain("Recieved message! Length: 0", Log);
             host.Writes(s => s.Contains("[Deleted Lobby]"));
 
             host.Type("click Lobby CreateRoom");
@@ -102,6 +104,7 @@ public class RoomTests : Game
             Assert.True(position.z > 0.5);
             Assert.Equal("(0.00, 0.98, 0.17)", Find("Camera").transform.forward.ToString());
             Assert.Contains("Interact!", Log);
+            Assert.DoesNotContain("[MSG] UNDEFINED", Log);
             host.Shows(s => s.Contains("Player 101 at " + position + " facing (0.00, 0.98, 0.17)"));
 
             host.Type("input Move 1 0");
@@ -180,7 +183,7 @@ public class RoomTests : Game
     {
         TcpListener server = new TcpListener(IPAddress.Loopback, 3001);
         server.Start();
-        Publish("INSERT INTO HorrorLobby (lobbyname, ip, lan, port) VALUES ('Den', '127.0.0.1', '127.0.0.1', '3001')");
+        Publish("insert", "127.0.0.1", "3001", "Den");
         Program.Start("Menu");
         Until(() => Find("LobbyEntry") && NetworkManager.MyIP != null);
         Type("click Den JoinRoom");

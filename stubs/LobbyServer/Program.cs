@@ -22,7 +22,7 @@ app.MapPost("/GetLobbyEntries.php", async (HttpRequest request) =>
     lock (db)
     {
         SqliteCommand select = db.CreateCommand();
-        select.CommandText = $"SELECT {form["sel"]} FROM {form["table"]}";
+        select.CommandText = $"SELECT {string.Join(", ", form["sel"].ToString().Split(',').Select(Name))} FROM {Name(form["table"])}";
         using SqliteDataReader reader = select.ExecuteReader();
         while (reader.Read())
             rows.Add(string.Join("<:>", Enumerable.Range(0, reader.FieldCount).Select(reader.GetValue)));
@@ -30,13 +30,16 @@ app.MapPost("/GetLobbyEntries.php", async (HttpRequest request) =>
     return rows.Count == 0 ? "0" : string.Join("<|>", rows);
 });
 
+// Publishes a room (action "insert": lobbyname, ip, lan, port) or deletes one (action "delete": ip, port);
 // "1" when the statement ran, else the error's text
 app.MapPost("/SetLobbyEntries.php", async (HttpRequest request) =>
 {
     IFormCollection form = await request.ReadFormAsync();
     try
     {
-        Run(form["sql"]!);
+        Run(form["action"] == "delete"
+            ? "DELETE FROM HorrorLobby WHERE ip = $ip AND port = $port"
+            : "INSERT INTO HorrorLobby (lobbyname, ip, lan, port) VALUES ($lobbyname, $ip, $lan, $port)", form);
         return "1";
     }
     catch (SqliteException e)
@@ -47,12 +50,21 @@ app.MapPost("/SetLobbyEntries.php", async (HttpRequest request) =>
 
 app.Run("http://127.0.0.1:" + args[0]);
 
-void Run(string sql)
+// The statement with each form field as its parameter
+void Run(string sql, IFormCollection form = null)
 {
     lock (db)
     {
         SqliteCommand command = db.CreateCommand();
         command.CommandText = sql;
+        foreach (var field in form ?? FormCollection.Empty)
+            command.Parameters.AddWithValue("$" + field.Key, field.Value.ToString());
         command.ExecuteNonQuery();
     }
+}
+
+// A column or table name, quoted
+string Name(string name)
+{
+    return "\"" + name.Trim().Replace("\"", "\"\"") + "\"";
 }

@@ -145,8 +145,8 @@ public class Lobby : MonoBehaviour
         }));
 
         // Send form
-        string sql = string.Format("DELETE FROM `HorrorLobby` WHERE `HorrorLobby`.`ip` = '{0}' AND `HorrorLobby`.`port` = '{1}'", myIp, 3001);
-        yield return Instance.StartCoroutine(IESend(sql, ctx =>
+        Dictionary<string, string> room = new Dictionary<string, string> { { "action", "delete" }, { "ip", myIp.ToString() }, { "port", "3001" } };
+        yield return Instance.StartCoroutine(IESend(room, ctx =>
         {
             gotSent = ctx;
         }));
@@ -157,13 +157,14 @@ public class Lobby : MonoBehaviour
             RefreshLobbyList();
     }
 
-    public static IEnumerator IESend(string sql, Action<bool> gotSent)
+    public static IEnumerator IESend(Dictionary<string, string> arguments, Action<bool> gotSent)
     {
         // Form
         List<IMultipartFormSection> wwwForm = new List<IMultipartFormSection>();
 
         // Arguments
-        wwwForm.Add(new MultipartFormDataSection("sql", sql));
+        foreach (KeyValuePair<string, string> argument in arguments)
+            wwwForm.Add(new MultipartFormDataSection(argument.Key, argument.Value));
 
         UnityWebRequest uwr = UnityWebRequest.Post(SET_URL, wwwForm);
         yield return uwr.SendWebRequest();
@@ -195,10 +196,10 @@ public class Lobby : MonoBehaviour
         }));
 
         // Send form
-        string sql = string.Format("INSERT INTO HorrorLobby (lobbyname, ip, lan, port) VALUES ('{0}', '{1}', '{2}', '{3}')", 
-            EscapeSql(roomName), myIp, NetworkManager.GetLANIP(), port);
-        Debug.Log(sql);
-        yield return Instance.StartCoroutine(IESend(sql, ctx => 
+        Dictionary<string, string> room = new Dictionary<string, string> { { "action", "insert" }, { "lobbyname", roomName }, 
+            { "ip", myIp.ToString() }, { "lan", NetworkManager.GetLANIP().ToString() }, { "port", port.ToString() } };
+        Debug.Log(string.Join(", ", room));
+        yield return Instance.StartCoroutine(IESend(room, ctx => 
         {
             gotSent = ctx;
         }));
@@ -206,13 +207,6 @@ public class Lobby : MonoBehaviour
         Debug.Log(gotSent ? "[Published Lobby]" : "[Lobby publish failed]");
         if (gotSent)
             onDone();
-    }
-
-    static string EscapeSql(string value)
-    {
-        if (value == null)
-            return value;
-        return value.Replace("\\", "\\\\").Replace("'", "''");
     }
 
     public static string GetPlayerName() { return string.IsNullOrEmpty(Instance.input_playerName.text) ? "Peter" : Instance.input_playerName.text; }

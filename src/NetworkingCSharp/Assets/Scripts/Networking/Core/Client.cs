@@ -54,6 +54,7 @@ public class Client
                     {
                         byte[] data = new byte[1024];
                         int recv = tcpSocket.Receive(data);
+                        if (recv == 0) return; // The server closed the connection; Close() closes the socket
 
                         NetworkManager.AddJob(() => ReadTCPMessage((byte[])data.Clone(), recv));
 
@@ -158,7 +159,12 @@ public class Client
                     break;
                 case 1:
                     int playerId = reader.ReadInt32();
-                    if (playerId == NetworkManager.MyID) continue;
+                    if (playerId == NetworkManager.MyID)
+                    {
+                        reader.ReadVector3(); // My own position
+                        reader.ReadVector3(); // and look direction
+                        continue;
+                    }
 
                     NetworkPlayerController networkPlayerController = Players[playerId].networkPlayerController;
                     reader.ReadDatagram_Movement(networkPlayerController);

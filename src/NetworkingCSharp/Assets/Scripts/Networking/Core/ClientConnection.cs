@@ -39,6 +39,7 @@ public class ClientConnection
                     Debug.Log("Waiting to recieve message from " + player.name);
 
                     int dataLength = tcpSocket.Receive(data);
+                    if (dataLength == 0) break; // The client closed the connection
                     Debug.Log("Recieved message from: " + player.name);
 
                     byte[] received = data;

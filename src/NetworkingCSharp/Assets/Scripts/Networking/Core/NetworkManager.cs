@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
@@ -41,7 +42,7 @@ public class NetworkManager : MonoBehaviour
 	Server server;
 	Client client;
 
-	Queue<System.Action> jobQueue = new Queue<System.Action>();
+	ConcurrentQueue<System.Action> jobQueue = new ConcurrentQueue<System.Action>();
 
 	void Awake()
 	{
@@ -57,7 +58,7 @@ public class NetworkManager : MonoBehaviour
 	{
 		try
 		{
-			while (jobQueue.Count > 0) jobQueue.Dequeue().Invoke();
+			while (jobQueue.TryDequeue(out System.Action job)) job.Invoke();
 		}
 		catch (System.ObjectDisposedException e)
 		{
