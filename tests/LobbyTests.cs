@@ -1,8 +1,6 @@
-using System.Collections.Specialized;
 using System.Linq;
 using System.Net;
 using System.Reflection;
-using System.Text;
 using UnityEngine;
 using Xunit;
 
@@ -37,8 +35,9 @@ public class LobbyTests : Game
         Program.Start("Menu");
         Hosting(@"AC\DC");
         Assert.Contains("[Published Lobby]", Log);
-        using (WebClient web = new WebClient())
-            Assert.Equal(@"AC\DC<:>127.0.0.1<:>127.0.0.1<:>3001", Encoding.UTF8.GetString(web.UploadValues("http://lobby-host.example/GetLobbyEntries.php", new NameValueCollection { { "sel", "lobbyname, ip, lan, port" }, { "table", "HorrorLobby" } })));
+        Type("click Lobby RefreshLobbyList");
+        Until(() => Entries().Length == 1);
+        Assert.Equal(@"AC\DC", Entries()[0].GetComponent<LobbyEntry>().roomNameText.text);
         Assert.Equal(@"AC\DC", Text("Title"));
         Assert.Equal("Peter", Text("Name"));
         Assert.True(Find("Start").GetComponent<UnityEngine.UI.Button>().interactable);

@@ -5,7 +5,7 @@ using Microsoft.Data.Sqlite;
 
 SqliteConnection db = new SqliteConnection("Data Source=:memory:");
 db.Open();
-Run("CREATE TABLE HorrorLobby (lobbyname TEXT, ip TEXT, lan TEXT, port INTEGER)");
+Run("CREATE TABLE HorrorLobby (lobbyname TEXT, ip TEXT, lan TEXT, port INTEGER)", FormCollection.Empty);
 
 WebApplication app = WebApplication.Create();
 
@@ -51,13 +51,13 @@ app.MapPost("/SetLobbyEntries.php", async (HttpRequest request) =>
 app.Run("http://127.0.0.1:" + args[0]);
 
 // The statement with each form field as its parameter
-void Run(string sql, IFormCollection form = null)
+void Run(string sql, IFormCollection form)
 {
     lock (db)
     {
         SqliteCommand command = db.CreateCommand();
         command.CommandText = sql;
-        foreach (var field in form ?? FormCollection.Empty)
+        foreach (var field in form)
             command.Parameters.AddWithValue("$" + field.Key, field.Value.ToString());
         command.ExecuteNonQuery();
     }
