@@ -40,10 +40,7 @@ public class GameManager : MonoBehaviour
     {
         int index = NetworkManager.MyID - 100;
 
-        PlayerController controller =
-            Instantiate(playerControllerPrefab, spawnPoints[index].transform.position, spawnPoints[index].transform.rotation).GetComponent<PlayerController>();
-
-
+        Instantiate(playerControllerPrefab, spawnPoints[index].transform.position, spawnPoints[index].transform.rotation);
     }
 
     void SpawnNetworkPlayer(Player player)

@@ -93,9 +93,7 @@ public class NetworkManager : MonoBehaviour
 	public static int GetCustomPort()
     {
 		string[] ipSplit = GetLANIP().ToString().Split('.');
-		int port = int.Parse(ipSplit[ipSplit.Length - 1]) + 3000;
-
-		return port;
+		return int.Parse(ipSplit[ipSplit.Length - 1]) + 3000;
     }
 
 	public static IEnumerator IEGetPublicIP(System.Action<IPAddress> ipRef)

@@ -26,8 +26,7 @@ public class NetworkReader
 
     public int ReadInt32()
     {
-        int returnValue = System.BitConverter.ToInt32(Dequeue(4), 0);
-        return returnValue;
+        return System.BitConverter.ToInt32(Dequeue(4), 0);
     }
 
     public float ReadFloat()
@@ -44,8 +43,7 @@ public class NetworkReader
     {
         int length = ReadInt32();
 
-        string returnValue = System.Text.Encoding.UTF8.GetString(Dequeue(length));
-        return returnValue;
+        return System.Text.Encoding.UTF8.GetString(Dequeue(length));
     }
 
     private byte[] Dequeue(int range)
