@@ -170,7 +170,7 @@ public class Server
                 case 1:
                     Debug.Log("[MSG] Movement Datagram");
 
-                    reader.ReadInt32(); // Datagram size
+                    reader.ReadInt32(); // Player id
                     reader.ReadDatagram_Movement(Clients[sender].player.networkPlayerController);
 
                     byte[] fwddata = reader.DequeueReadBuffer();
